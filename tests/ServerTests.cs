@@ -49,7 +49,7 @@ namespace LanteTix.Tests
                 var st = await ServerStatus.Query(new ServerEntry { Address = "byond://127.0.0.1:" + port });
 
                 Assert.Same(served, await Task.WhenAny(served, Task.Delay(5000)));
-                Assert.Equal("0,131:?launcher_status", served.Result);
+                Assert.Equal("0,131:?launcher_status", await served);
                 Assert.True(st.Online);
                 Assert.InRange(st.PingMs, 0, 2500);
                 Assert.Equal(12, st.Players);
