@@ -29,8 +29,10 @@ namespace LanteTix
 
                 if (!string.IsNullOrEmpty(n.Body)) doc.Blocks.Add(new Paragraph(new Run(n.Body)));
 
+                // A malformed image URL is skipped, so it can't hide the rest of the notes.
                 foreach (var img in n.Images)
-                    doc.Blocks.Add(new BlockUIContainer(new Image { Source = new BitmapImage(new Uri(img)), MaxHeight = 300 }));
+                    if (Uri.TryCreate(img, UriKind.Absolute, out var uri))
+                        doc.Blocks.Add(new BlockUIContainer(new Image { Source = new BitmapImage(uri), MaxHeight = 300 }));
 
                 if (!string.IsNullOrEmpty(n.Url))
                 {
