@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Runtime;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
