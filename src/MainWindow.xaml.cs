@@ -220,10 +220,7 @@ namespace LanteTix
             // All servers are queried concurrently on a snapshot of the list, so a poll takes
             // about as long as the slowest query.
             await Task.WhenAll(servers.Where(v => !v.IsAuto).ToList().Select(async vm =>
-            {
-                ServerStatus st = await ServerStatus.Query(vm.Entry, 2500);
-                vm.Set(st);
-            }));
+                vm.Set(await ServerStatus.Query(vm.Entry, 2500))));
 
             ServerVM auto = servers.FirstOrDefault(v => v.IsAuto);
             if (auto != null)

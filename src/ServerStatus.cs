@@ -37,8 +37,7 @@ namespace LanteTix
                     st.Online = true;
 
                     var ns = tcp.GetStream();
-                    var q = "?launcher_status";
-                    var qb = Encoding.ASCII.GetBytes(q);
+                    var qb = Encoding.ASCII.GetBytes("?launcher_status");
                     var pkt = new List<byte> { 0x00, 0x83 };   // topic packet type
                     // The length counts the 5 zero bytes, the query and the trailing zero. For the
                     // 16-character query that is 22, sent big-endian.

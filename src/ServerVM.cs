@@ -60,7 +60,7 @@ namespace LanteTix
             get
             {
                 if (IsAuto) return AutoTarget?.PingText ?? "";
-                var r = string.IsNullOrEmpty(Entry.Region) ? "" : Entry.Region;
+                var r = Entry.Region ?? "";
                 // Offline or unprobed servers show only their region.
                 if (Status == null || !Status.Online) return r;
                 return (r.Length > 0 ? r + " · " : "") + Status.PingMs + " ms";
